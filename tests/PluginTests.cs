@@ -24,6 +24,10 @@ public class PluginTests
         }
 
         public bool HasAlertHandlers => PrivateMessageReceived != null || SelcalAlertReceived != null;
+
+        public void Connect(string callsign) => NetworkConnected?.Invoke(this, new NetworkConnectedEventArgs(callsign));
+
+        public void Disconnect() => NetworkDisconnected?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>
@@ -69,5 +73,16 @@ public class PluginTests
     public void RefusesWithoutRegistryKey()
     {
         Assert.Equal(new[] { "Registry key not found. Is vPilot installed correctly?" }, Load(null).Debug);
+    }
+
+    [Fact]
+    public void PostsConnectionStatus()
+    {
+        TestBroker broker = Load("[General]\nCID=123456\n");
+
+        broker.Connect("AAL123");
+        broker.Disconnect();
+
+        Assert.Equal(new[] { "PrineZa: Connected as AAL123", "PrineZa: Disconnected" }, broker.Debug.GetRange(1, 2));
     }
 }
