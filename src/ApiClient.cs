@@ -6,7 +6,7 @@ namespace vPilot_PrineZa
 {
     internal class ApiClient
     {
-        private const string BaseUrl = "https://api.notify-relay.example";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("NOTIFY_RELAY_URL") ?? "https://api.notify-relay.example";
         private const string Endpoint = "/api/notify/private-message/";
 
         /// <summary>
