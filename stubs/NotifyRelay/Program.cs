@@ -28,11 +28,6 @@ namespace NotifyRelay
 
         private static int Handle(HttpListenerRequest request, string apiKey)
         {
-            if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/api/notify/private-message/")
-            {
-                return 404;
-            }
-
             if (request.Headers["X-API-KEY"] != apiKey)
             {
                 return 401;
