@@ -24,7 +24,12 @@ namespace vPilot_PrineZa
                 return;
             }
 
-            string installDir = (string)registryKey.GetValue("Install_Dir");
+            string installDir;
+            using (registryKey)
+            {
+                installDir = (string)registryKey.GetValue("Install_Dir");
+            }
+
             // Install_Dir from the registry gives e.g. C:\vPilot\Plugins\vPilot-PrineZa.ini.
             string iniPath = installDir + @"\Plugins\vPilot-PrineZa.ini";
 
